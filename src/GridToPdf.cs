@@ -207,11 +207,11 @@ namespace Torvafen {
             PdfPCell outlineCell = new PdfPCell();
             // The whole table is nested in a single outer cell to draw the grid's own border,
             // padding and background around it.
-            outlineCell.BorderColor = new iTextSharp.text.Color(gv.BorderColor);
+            outlineCell.BorderColor = new iTextSharp.text.BaseColor(gv.BorderColor);
             outlineCell.Border = (gv.BorderStyle==BorderStyle.None) ? Rectangle.NO_BORDER : Rectangle.BOX;
             outlineCell.BorderWidth = unitToPoint(gv.BorderWidth);
             outlineCell.Padding = unitToPoint(gv.CellPadding);
-            if (!gv.BackColor.IsEmpty) { outlineCell.BackgroundColor = new iTextSharp.text.Color(gv.BackColor); }
+            if (!gv.BackColor.IsEmpty) { outlineCell.BackgroundColor = new iTextSharp.text.BaseColor(gv.BackColor); }
             outlineCell.AddElement(table);
             PdfPTable tableOutline = new PdfPTable(1);
             tableOutline.WidthPercentage = 100;
@@ -249,7 +249,7 @@ namespace Torvafen {
         private static void applyStyleToPdfPCell(PdfPCell cell, TableItemStyle style, GridView gv)
         {
             cell.RunDirection = PdfWriter.RUN_DIRECTION_RTL;
-            cell.BorderColor = iTextSharp.text.Color.GRAY;
+            cell.BorderColor = iTextSharp.text.BaseColor.Gray;
             switch(gv.GridLines) {
                 case GridLines.Both: cell.Border = Rectangle.BOX; break;
                 case GridLines.Horizontal: cell.Border = Rectangle.BOTTOM_BORDER | Rectangle.TOP_BORDER; break;
@@ -259,17 +259,17 @@ namespace Torvafen {
 
             System.Drawing.Color c;
             c = gv.BorderColor;
-            if (!c.IsEmpty) { cell.BorderColor = new iTextSharp.text.Color(gv.BorderColor); }
+            if (!c.IsEmpty) { cell.BorderColor = new iTextSharp.text.BaseColor(gv.BorderColor); }
 
             c = gv.BackColor;
-            if (!c.IsEmpty) { cell.BackgroundColor = new iTextSharp.text.Color(gv.BackColor); }
+            if (!c.IsEmpty) { cell.BackgroundColor = new iTextSharp.text.BaseColor(gv.BackColor); }
 
             if (style != null && !style.IsEmpty) {
                 setCellAlignment(cell, style);
 
                 c = style.BorderColor;
                 if (!c.IsEmpty) {
-                    cell.BorderColor = new iTextSharp.text.Color(style.BorderColor);
+                    cell.BorderColor = new iTextSharp.text.BaseColor(style.BorderColor);
                 }
 
                 Unit u = style.BorderWidth;
@@ -278,7 +278,7 @@ namespace Torvafen {
                 }
 
                 if (!style.BackColor.IsEmpty) {
-                    cell.BackgroundColor = new iTextSharp.text.Color(style.BackColor);
+                    cell.BackgroundColor = new iTextSharp.text.BaseColor(style.BackColor);
                 }
 
                 if (!style.Height.IsEmpty) {
@@ -293,7 +293,7 @@ namespace Torvafen {
             // background colour, which overrides any border colour set above.
             if (gv.CellSpacing > 0) {
                 cell.BorderWidth += gv.CellSpacing;
-                cell.BorderColor = new iTextSharp.text.Color(gv.BackColor);
+                cell.BorderColor = new iTextSharp.text.BaseColor(gv.BackColor);
             }
         }
 
@@ -335,15 +335,15 @@ namespace Torvafen {
             FontSelector sel = new FontSelector();
             int fontStyle = Font.NORMAL;
             float pdfSize = 12;
-            iTextSharp.text.Color color = iTextSharp.text.Color.BLACK;
+            iTextSharp.text.BaseColor color = iTextSharp.text.BaseColor.Black;
 
             // style's ForeColor -> rowstyle's ForeColor -> gridview's ForeColor
             if (style != null && !style.ForeColor.IsEmpty) {
-                color = new iTextSharp.text.Color(style.ForeColor);
+                color = new iTextSharp.text.BaseColor(style.ForeColor);
             } else if (includeRowStyle && gv.RowStyle != null && !gv.RowStyle.ForeColor.IsEmpty) {
-                color = new iTextSharp.text.Color(gv.RowStyle.ForeColor);
+                color = new iTextSharp.text.BaseColor(gv.RowStyle.ForeColor);
             } else if (!gv.ForeColor.IsEmpty) {
-                color = new iTextSharp.text.Color(gv.ForeColor);
+                color = new iTextSharp.text.BaseColor(gv.ForeColor);
             }
 
             // the style's font is the first of the "cascading" styles
@@ -370,7 +370,7 @@ namespace Torvafen {
         }
 
         private static void addFontToSelector(Style style, FontSelector fs,
-            ref int fontStyle, ref float size, iTextSharp.text.Color color)
+            ref int fontStyle, ref float size, iTextSharp.text.BaseColor color)
         {
 
             if (style != null && !style.IsEmpty && style.Font != null) {
