@@ -354,9 +354,9 @@ namespace Torvafen {
             }
             // then the gridview's font is used as a backup when the style doesn't specify
             if (gv.Font != null) {
-                // The grid's own font style replaces any bold or italic picked up from the cell
-                // style above, though the style's faces are added to the selector first.
-                fontStyle = getFontStyle(gv.Font);
+                // The grid's own font style adds to any bold or italic picked up from the cell
+                // style above, whose faces are added to the selector first.
+                fontStyle |= getFontStyle(gv.Font);
                 if (!gv.Font.Size.IsEmpty) { pdfSize = unitToPoint(gv.Font.Size.Unit); }
                 foreach (String face in gv.Font.Names) {
                     sel.AddFont(FontFactory.GetFont(face, BaseFont.IDENTITY_H, pdfSize, fontStyle, color));
@@ -399,10 +399,8 @@ namespace Torvafen {
             switch (unit.Type) {
                 case UnitType.Cm: return (float)(unit.Value / 2.54 * 72);
                 case UnitType.Inch: return (float)(unit.Value * 72.0);
-                // Multiplying by 10 and dividing by 2.54 gives the same number as the Cm case
-                // times 10, not divided by 10.
-                case UnitType.Mm: return (float)((unit.Value * 10) / 2.54 * 72);
-                case UnitType.Pica: return (float)(unit.Value * 6 * 72);
+                case UnitType.Mm: return (float)((unit.Value / 10) / 2.54 * 72);
+                case UnitType.Pica: return (float)(unit.Value / 6 * 72);
                 case UnitType.Pixel: return (float)unit.Value;
                 case UnitType.Point: return (float)unit.Value;
                 case UnitType.Ex:

@@ -195,4 +195,31 @@ public class GridToPdfTests
 
         Assert.Equal(new[] { "Orders", "Label", "City", "Name", "1", "Tom & Jerry", "Alice" }, Texts(ToPdf(gv)).Take(7));
     }
+
+    [Theory]
+    [InlineData("2cm", "20mm")]
+    [InlineData("2in", "12pc")]
+    public void EqualWidthsInOtherUnitsGiveEqualColumns(string width, string sameWidth)
+    {
+        DataTable data = new DataTable();
+        data.Columns.Add("C1"); data.Columns.Add("C2"); data.Columns.Add("C3");
+        data.Rows.Add("a", "b", "c");
+
+        float[] x = Runs(ToPdf(Grid(data, width, sameWidth, width))).Skip(1).Take(3).Select(r => r.X).ToArray();
+
+        Assert.Equal(x[1] - x[0], x[2] - x[1], 1);
+    }
+
+    [Fact]
+    public void HeaderIsBoldAndRowStyleItalicOverTheGridsFont()
+    {
+        GridView gv = Grid(Orders(2));
+        gv.RowStyle.Font.Italic = true;
+
+        var runs = Runs(ToPdf(gv));
+
+        Assert.Equal(("/Helvetica-Bold", "Id"), (runs[3].Font, runs[3].Text));
+        Assert.Equal(("/Helvetica-Oblique", "1"), (runs[6].Font, runs[6].Text));
+        Assert.Equal(("/Helvetica-Oblique", "2"), (runs[9].Font, runs[9].Text));
+    }
 }
