@@ -66,7 +66,7 @@ public class GridToPdfTests
         return t;
     }
 
-    /// <summary>A grid bound as a page binds it, with a caption, a footer and a BoundField per column.</summary>
+    /// <summary>A grid as a page declares it, with a caption, a footer and a BoundField per column; unbound.</summary>
     static GridView Grid(DataTable data, params string[] widths)
     {
         GridView gv = new GridView { DataSource = data, Caption = "Orders", ShowFooter = true, AutoGenerateColumns = false };
