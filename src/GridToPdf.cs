@@ -104,9 +104,9 @@ namespace Torvafen {
             List<float> columnWidths = new List<float>();
             // The default is a share of 100 split across every header cell, while explicit widths
             // come from unitToPoint; PdfPTable treats the array as relative weights, so mixing the
-            // two only keeps proportions. Example: 4 header cells give 25 each. Throws if
-            // HeaderRow is null.
-            float defaultWidth = 100.0f / gv.HeaderRow.Cells.Count;
+            // two only keeps proportions. Example: 4 header cells give 25 each. A grid with no rows
+            // has no HeaderRow, so its columns are counted instead.
+            float defaultWidth = 100.0f / (gv.HeaderRow != null ? gv.HeaderRow.Cells.Count : gv.Columns.Count);
             for (int i = 0; i < gv.Columns.Count; ++i) {
                 DataControlField dataCol = gv.Columns[i];
                 if (dataCol.Visible) {
@@ -124,7 +124,7 @@ namespace Torvafen {
                 }
             }
             // Account for columns without any controls (such as DatesSelector)
-            for (int i=gv.Columns.Count; i<gv.HeaderRow.Cells.Count; ++i) {
+            for (int i=gv.Columns.Count; gv.HeaderRow != null && i<gv.HeaderRow.Cells.Count; ++i) {
                 columnWidths.Insert(0, defaultWidth);  // Insert at 0 because there is an r2l layout
             }
             // An empty width array would make the PdfPTable constructor throw; one dummy column
@@ -151,7 +151,7 @@ namespace Torvafen {
             }
 
             // Build the header row - default h-align is center, default font is bold
-            if (gv.ShowHeader) {
+            if (gv.ShowHeader && gv.HeaderRow != null) {
                 ++table.HeaderRows;
 
                 PdfPCell HeaderCell = new PdfPCell();
@@ -196,7 +196,7 @@ namespace Torvafen {
             }
 
             // And the footer row
-            if (gv.ShowFooter) {
+            if (gv.ShowFooter && gv.FooterRow != null) {
                 PdfPCell FooterCell = new PdfPCell();
                 applyStyleToPdfPCell(FooterCell, gv.FooterStyle, gv);
                 FontSelector FooterFont = getFont(gv.FooterStyle, gv, false);

@@ -134,6 +134,12 @@ public class GridToPdfTests
         Assert.Equal(OrdersPdfText, Texts(stream.ToArray()));
     }
 
+    [Fact]
+    public void AGridWithNoRowsGivesAnEmptyTable()
+    {
+        Assert.Empty(Texts(ToPdf(Grid(Orders(0)))));
+    }
+
     // J2
     [Fact]
     public void ConvertToFileWritesThePdfAtThatPathOverAnyOldFile()
