@@ -357,7 +357,7 @@ namespace Torvafen {
                 // The grid's own font style adds to any bold or italic picked up from the cell
                 // style above, whose faces are added to the selector first.
                 fontStyle |= getFontStyle(gv.Font);
-                if (!gv.Font.Size.IsEmpty) { pdfSize = unitToPoint(gv.Font.Size.Unit); }
+                if (!gv.Font.Size.Unit.IsEmpty) { pdfSize = unitToPoint(gv.Font.Size.Unit); }
                 foreach (String face in gv.Font.Names) {
                     sel.AddFont(FontFactory.GetFont(face, BaseFont.IDENTITY_H, pdfSize, fontStyle, color));
                 }
@@ -374,8 +374,8 @@ namespace Torvafen {
         {
 
             if (style != null && !style.IsEmpty && style.Font != null) {
-                fontStyle = getFontStyle(style.Font);
-                if (!style.Font.Size.IsEmpty) {
+                fontStyle |= getFontStyle(style.Font);
+                if (!style.Font.Size.Unit.IsEmpty) {
                     size = unitToPoint(style.Font.Size.Unit);
                 }
                 foreach (String face in style.Font.Names) {

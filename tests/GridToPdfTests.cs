@@ -217,15 +217,26 @@ public class GridToPdfTests
     }
 
     [Fact]
-    public void HeaderIsBoldAndRowStyleItalicOverTheGridsFont()
+    public void HeaderIsBoldAndRowStylesAddTheirBoldOrItalicToTheGridsFont()
     {
         GridView gv = Grid(Orders(2));
         gv.RowStyle.Font.Italic = true;
+        gv.AlternatingRowStyle.Font.Bold = true;
 
         var runs = Runs(ToPdf(gv));
 
         Assert.Equal(("/Helvetica-Bold", "Id"), (runs[3].Font, runs[3].Text));
         Assert.Equal(("/Helvetica-Oblique", "1"), (runs[6].Font, runs[6].Text));
-        Assert.Equal(("/Helvetica-Oblique", "2"), (runs[9].Font, runs[9].Text));
+        Assert.Equal(("/Helvetica-BoldOblique", "2"), (runs[9].Font, runs[9].Text));
+    }
+
+    [Fact]
+    public void NamedFontSizesStillShowTheText()
+    {
+        GridView gv = Grid(Orders(1));
+        gv.Font.Size = FontUnit.Small;
+        gv.HeaderStyle.Font.Size = FontUnit.Large;
+
+        Assert.Equal(new[] { "Orders", "City", "Name", "Id", "Oslo", "Alice", "1" }, Texts(ToPdf(gv)).Take(7));
     }
 }
