@@ -257,23 +257,18 @@ namespace Torvafen {
                 case GridLines.Vertical: cell.Border = Rectangle.LEFT_BORDER | Rectangle.RIGHT_BORDER; break;
             }
 
-            System.Drawing.Color c;
-            c = gv.BorderColor;
-            if (!c.IsEmpty) { cell.BorderColor = new iTextSharp.text.BaseColor(gv.BorderColor); }
+            if (!gv.BorderColor.IsEmpty) { cell.BorderColor = new iTextSharp.text.BaseColor(gv.BorderColor); }
 
-            c = gv.BackColor;
-            if (!c.IsEmpty) { cell.BackgroundColor = new iTextSharp.text.BaseColor(gv.BackColor); }
+            if (!gv.BackColor.IsEmpty) { cell.BackgroundColor = new iTextSharp.text.BaseColor(gv.BackColor); }
 
             if (style != null && !style.IsEmpty) {
                 setCellAlignment(cell, style);
 
-                c = style.BorderColor;
-                if (!c.IsEmpty) {
+                if (!style.BorderColor.IsEmpty) {
                     cell.BorderColor = new iTextSharp.text.BaseColor(style.BorderColor);
                 }
 
-                Unit u = style.BorderWidth;
-                if (!u.IsEmpty) {
+                if (!style.BorderWidth.IsEmpty) {
                     cell.BorderWidth = unitToPoint(style.BorderWidth);
                 }
 
